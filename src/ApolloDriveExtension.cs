@@ -698,7 +698,7 @@ Write(stm, output);
         {
             try
             {
-                device.PerformDiagnostics((UInt32)SelfTestCodes.QuickSmartStatus);
+                device.PerformDiagnostics((UInt32)SelfTestCodes.Default);
                 return true;
             }
             catch (Exception ex)
@@ -712,7 +712,7 @@ Write(stm, output);
         {
             try
             {
-                device.PerformDiagnostics((UInt32)SelfTestCodes.ShortDriveTest);
+                device.PerformDiagnostics((UInt32)SelfTestCodes.Short);
                 return true;
             }
             catch (Exception ex)
@@ -726,7 +726,7 @@ Write(stm, output);
         {
             try
             {
-                device.PerformDiagnostics((UInt32)SelfTestCodes.LongDriveTest);
+                device.PerformDiagnostics((UInt32)SelfTestCodes.Extended);
                 return true;
             }
             catch (Exception ex)
@@ -740,7 +740,7 @@ Write(stm, output);
         {
             try
             {
-                device.PerformDiagnostics((UInt32)SelfTestCodes.AbortDriveTest);
+                device.PerformDiagnostics((UInt32)SelfTestCodes.Abort);
                 return true;
             }
             catch (Exception ex)

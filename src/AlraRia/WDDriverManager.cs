@@ -12,14 +12,13 @@ namespace AlraRia
     /// Delegate for the drive manager's device-changed event; it has no arguments, so handlers must
     /// query the drives again to learn what changed.
     /// </summary>
-    [TypeIdentifier("DDFEDE3B-E79B-4F78-8183-A936A3AB1876", "AlraRia._IDriveManagerEvents_DASDeviceChangedEventHandler")]
     public delegate void _IDriveManagerEvents_DASDeviceChangedEventHandler();
 
     /// <summary>
     /// Base drive interface. The DispIds must match the component's type library, since calls are
     /// bound by those numbers and not by member names.
     /// </summary>
-    [ComImport, TypeIdentifier]
+    [ComImport]
     [Guid("45B0F464-ACA3-4E07-8C5F-D42DB3913024")]
     public interface IApolloDrive
     {
@@ -82,7 +81,7 @@ namespace AlraRia
     /// Collection of attached drives. DispId -4 is the standard COM enumerator ID, and the custom
     /// marshaler turns the COM enumerator into a .NET IEnumerator, which lets foreach work over it.
     /// </summary>
-    [ComImport, TypeIdentifier, DefaultMember("Item")]
+    [ComImport, DefaultMember("Item")]
     [Guid("169DDCCD-F967-4C49-BA96-FF9F88029F2E")]
     public interface IApolloDrives : IEnumerable
     {
@@ -90,7 +89,7 @@ namespace AlraRia
         new IEnumerator GetEnumerator();
     }
 
-    [ComImport, TypeIdentifier]
+    [ComImport]
     [Guid("9D10F7BC-1E6E-4FFC-8617-7C556443F74A")]
     public interface IDriveManager
     {
@@ -109,7 +108,7 @@ namespace AlraRia
     /// Extended drive interface. It repeats some base members with the same DispIds so they resolve
     /// on this interface as well; those IDs must stay the same as in IApolloDrive.
     /// </summary>
-    [ComImport, TypeIdentifier]
+    [ComImport]
     [Guid("E8770C69-44D5-4B7F-84A3-6E0A2FE0925C")]
     public interface IApolloDrive2 : IApolloDrive
     {
