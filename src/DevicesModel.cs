@@ -302,7 +302,7 @@ namespace ObsaVio.DeviceDiscovery
 
                     foreach (var entry in luns)
                     {
-                        var index = WorkingSet.BinarySearch(entry, ApolloDriveComparer.DriveComparer);
+                        var index = WorkingSet.BinarySearch(entry, ApolloDriveLunComparer.LunComparer);
 
                         if (index >= 0)
                         {
