@@ -12,7 +12,7 @@ namespace ObsaVio.DeviceDiscovery.Tests
         {
             // The enclosure's units sort first by DeviceUniqueID and last by product and serial.
             using (var shell = new TestShell(
-                "2620 DISC-P1 Z-DISC-1 2 EF",
+                "2620 DISC-P1 Z-DISC-1 2 E,F",
                 "25F3 DISC-P2 Z-DISC-2 4 I",
                 "1234 DISC-P3 M-DISC-3 8 J",
                 "2643 DISC-E1 A-DISC-E1 11 G",
