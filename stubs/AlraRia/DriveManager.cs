@@ -35,7 +35,7 @@ namespace AlraRia
             {
                 lock (Enclosure.State)
                 {
-                    var units = ReadLines(lines).Select(ApolloDrive.Plug).Where(x => x != null).ToList();
+                    var units = lines.Select(ApolloDrive.Plug).Where(x => x != null).ToList();
                     return new ApolloDrives(units.GroupBy(x => x.Box).SelectMany(x => x.Key.Visible(x.ToList())).ToList());
                 }
             }
