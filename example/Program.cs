@@ -58,9 +58,19 @@ namespace Example
             return true;
         }
 
+        /// <summary>
+        /// Redraws every model held: an enclosure's units are joined to it after its AddDevice.
+        /// </summary>
         protected override void RefreshDeviceViews()
         {
             Console.WriteLine("refreshed");
+            lock (models)
+            {
+                foreach (var model in models)
+                {
+                    Console.WriteLine("shown:   {0}", Describe(model));
+                }
+            }
         }
 
         public override void UpdateModels()
