@@ -1019,7 +1019,7 @@ namespace ObsaVio.DeviceDiscovery
                 // One "EraseType format id label " group is built per LUN in list order. A missing
                 // or empty entry falls back to the first element. For example, formats { "NTFS" }
                 // applies NTFS to both LUNs.
-                luns = Luns.Select((x, index) => string.Format("{0} {1} {2} {3} ", EraseType, string.IsNullOrEmpty(formats.ElementAtOrDefault(index)) ? formats.FirstOrDefault() : formats.ElementAtOrDefault(index), x.DeviceUniqueID, string.IsNullOrEmpty(labels.ElementAtOrDefault(index)) ? labels.FirstOrDefault() : labels.ElementAtOrDefault(index)));
+                luns = Luns.Select((x, index) => string.Format("{0} {1} {2} {3} ", EraseType, string.IsNullOrEmpty(formats.ElementAtOrDefault(index)) ? formats.FirstOrDefault() : formats.ElementAtOrDefault(index), x.DeviceUniqueID, string.IsNullOrEmpty(labels.ElementAtOrDefault(index)) ? labels.FirstOrDefault() : labels.ElementAtOrDefault(index))).ToList();
             }
             return string.Concat(luns);
         }
@@ -1045,11 +1045,11 @@ namespace ObsaVio.DeviceDiscovery
                 // and a null first label erases only LUN 1.
                 if (labels[1] == null)
                 {
-                    return string.Format("{0} {1} {2} {3}", EraseType, formats[0], Luns[0].DeviceUniqueID, labels[0]);
+                    return string.Format("{0} {1} {2} {3}", EraseType, formats[0], luns[0].DeviceUniqueID, labels[0]);
                 }
                 if (labels[0] == null)
                 {
-                    return string.Format("{0} {1} {2} {3}", EraseType, formats[1], Luns[1].DeviceUniqueID, labels[1]);
+                    return string.Format("{0} {1} {2} {3}", EraseType, formats.Length > 1 ? formats[1] : formats[0], luns[1].DeviceUniqueID, labels[1]);
                 }
             }
 

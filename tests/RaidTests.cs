@@ -59,6 +59,7 @@ namespace ObsaVio.DeviceDiscovery.Tests
                 Assert.Equal("Quick NTFS RAID-E2-1 Data-1 Quick NTFS RAID-E2-2 Data-2 ", model.DriveEraseArguments(new[] { "NTFS" }, new[] { "Data" }));
                 Assert.Equal("Quick NTFS RAID-E2-1 A", model.DriveEraseArguments(new[] { "NTFS", "exFAT" }, new[] { "A", null }));
                 Assert.Equal("Quick exFAT RAID-E2-2 B", model.DriveEraseArguments(new[] { "NTFS", "exFAT" }, new[] { null, "B" }));
+                Assert.Equal("Quick NTFS RAID-E2-2 B", model.DriveEraseArguments(new[] { "NTFS" }, new[] { null, "B" }));
             }
         }
 
