@@ -73,6 +73,13 @@ namespace ObsaVio.DeviceDiscovery
                 // its message instead of an exit code.
                 e.Result = ex;
             }
+            finally
+            {
+                if (erase != null)
+                {
+                    erase.Dispose();
+                }
+            }
         
         }
         /// <summary>
@@ -102,10 +109,12 @@ namespace ObsaVio.DeviceDiscovery
 
                     // Up to ten write attempts, one second apart. A failure after all ten is not
                     // reported.
+                    bool written = false;
                     for (int i = 0; i < 10; i++)
                     {
                         if (this.DeviceModel.WriteVirtualCDImage(pathToFile))
                         {
+                            written = true;
                             break;
                         }
                         else
@@ -114,8 +123,9 @@ namespace ObsaVio.DeviceDiscovery
                         }
                     }
 
-                    // Only the temporary backup is deleted. The bundled image is never removed.
-                    if (pathToFile != (Path.Combine(Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location), "WDUnlocker.bin")))
+                    // Only the temporary backup is deleted, and only once it is written back, so a
+                    // failed restore keeps it. The bundled image is never removed.
+                    if (written && pathToFile != (Path.Combine(Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location), "WDUnlocker.bin")))
                     {
                         File.Delete(pathToFile);
                     }
