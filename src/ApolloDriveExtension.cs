@@ -414,10 +414,9 @@ Write(stm, output);
                             {
                                 return false;
                             }
-                            // This field holds seconds divided by two, so 60 is accepted as a
-                            // value alongside the range.
-                            byte SecondX2 = ((byte[])bootDisk)[384];
-                            if (SecondX2 < 0 || SecondX2 > 60)
+                            // This field holds seconds divided by two.
+                            byte SecondX2 = ((byte[])bootDisk)[384]; // 0..29
+                            if (SecondX2 < 0 || SecondX2 > 29)
                             {
                                 return false;
                             }

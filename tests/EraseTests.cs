@@ -91,7 +91,7 @@ namespace ObsaVio.DeviceDiscovery.Tests
             Encoding.ASCII.GetBytes("WD Unlocker").CopyTo(image, BootRecord + 25);
             BitConverter.GetBytes((ushort)0x1E5C).CopyTo(image, BootRecord + 376);
             BitConverter.GetBytes((ushort)2020).CopyTo(image, BootRecord + 378);
-            new byte[] { 6, 15, 23, 59, 60 }.CopyTo(image, BootRecord + 380);
+            new byte[] { 6, 15, 23, 59, 29 }.CopyTo(image, BootRecord + 380);
             return image;
         }
 
