@@ -1,8 +1,3 @@
-using System.Net.Sockets;
-using AlraRia;
-using ObsaVio.DevicePlugin;
-using Microsoft.Win32;
-
 namespace ObsaVio.DeviceDiscovery
 {
     /// <summary>
