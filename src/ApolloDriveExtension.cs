@@ -204,13 +204,13 @@ Write(stm, output);
             string hint = string.Empty;
             try
             {
-                Array data = device.GetHandyStoreData(1);
-                if (ApolloDriveExtension.ComputeCheckSum((byte[])data) == ((byte[])data)[data.Length - 1])
+                byte[] data = device.GetHandyStoreData(1);
+                if (ApolloDriveExtension.ComputeCheckSum(data) == data[data.Length - 1])
                 {
                    // Reads 202 bytes (101 UTF-16 characters) from offset 24, which is the 8-byte
                    // header plus offset 16 inside the info block. The text is cut at the first
                    // NUL.
-                   hint = System.Text.Encoding.Unicode.GetString((byte[])data, 24, 202);
+                   hint = System.Text.Encoding.Unicode.GetString(data, 24, 202);
                    int temp= hint.IndexOf('\0');
                    hint = hint.Substring(0, temp < 0 ? hint.Length : temp);
                 }
@@ -304,29 +304,27 @@ Write(stm, output);
         {
             // Tests bit 1 of byte 4 in configuration page 0x01. The page number and bit come from
             // the device protocol.
-            bool cdromEnabled = (((byte[])device.GetDeviceConfigurationPage(0x01))[0x04] & 0x02) != 0;
-            return cdromEnabled;
+            return (device.GetDeviceConfigurationPage(0x01)[0x04] & 0x02) != 0;
         }
         internal static bool IsCDROMDisabled(this IApolloDrive device)
         {
-            bool cdromDisabled = (((byte[])device.GetDeviceConfigurationPage(0x00))[0x04] & 0x02) != 0;
-            return cdromDisabled;
+            return (device.GetDeviceConfigurationPage(0x00)[0x04] & 0x02) != 0;
         }
 
         internal static void SetDisableCDROM(this IApolloDrive device, bool value)
         {
             // Bit 7 of byte 0 is cleared before the page is written back.
-            Array virtualDiskConfigurationPage = device.GetDeviceConfigurationPage(0x00);
-            ((byte[])virtualDiskConfigurationPage)[0x00] = (byte)(((byte[])virtualDiskConfigurationPage)[0x00] & 0x7F);
+            byte[] virtualDiskConfigurationPage = device.GetDeviceConfigurationPage(0x00);
+            virtualDiskConfigurationPage[0x00] = (byte)(virtualDiskConfigurationPage[0x00] & 0x7F);
             if (value)
             {
-                ((byte[])virtualDiskConfigurationPage)[0x04] = ((byte[])virtualDiskConfigurationPage)[0x04] |= 0x02;
+                virtualDiskConfigurationPage[0x04] |= 0x02;
             }
             else
             {
-                ((byte[])virtualDiskConfigurationPage)[0x04] = ((byte[])virtualDiskConfigurationPage)[0x04] &= 0xFD;
+                virtualDiskConfigurationPage[0x04] &= 0xFD;
             }
-            device.SetDeviceConfigurationPage((byte[])virtualDiskConfigurationPage);
+            device.SetDeviceConfigurationPage(virtualDiskConfigurationPage);
         }
 
         /// <summary>
@@ -343,7 +341,7 @@ Write(stm, output);
             }
             try
             {
-                Array bootDisk = null;
+                byte[] bootDisk = null;
 
                 // Up to three read attempts, one second apart. If all three fail, bootDisk stays
                 // null and the conversion below throws into the outer catch, which returns false.
@@ -370,52 +368,52 @@ Write(stm, output);
                     }
                 }
 
-                if (BitConverter.ToUInt16((byte[])bootDisk, 0) != 0x0001)
+                if (BitConverter.ToUInt16(bootDisk, 0) != 0x0001)
                 {
                     return false;
                 }
 
-                if (Encoding.Default.GetString((byte[])bootDisk, 25, 11) != "WD Unlocker")
+                if (Encoding.Default.GetString(bootDisk, 25, 11) != "WD Unlocker")
                 {
                     return false;
                 }
 
-                UInt16 DateType = BitConverter.ToUInt16((byte[])bootDisk, 376);
+                UInt16 DateType = BitConverter.ToUInt16(bootDisk, 376);
 
                 switch (DateType)
                 {
-                    case (UInt16)0x1E20: // Produced by WDC DOS utilities versions after Sep 19th 2007.
-                    case (UInt16)0x1E5C: // Produced by WDC Windows PC utilities.
+                    case 0x1E20: // Produced by WDC DOS utilities versions after Sep 19th 2007.
+                    case 0x1E5C: // Produced by WDC Windows PC utilities.
                         {
-                            UInt16 Year = BitConverter.ToUInt16((byte[])bootDisk, 378); // 2014..9999
+                            UInt16 Year = BitConverter.ToUInt16(bootDisk, 378); // 2014..9999
                             if (Year < 2014 || Year > 9999)
                             {
                                 return false;
                             }
-                            byte Month = ((byte[])bootDisk)[380]; // 1..12
+                            byte Month = bootDisk[380]; // 1..12
                             if (Month < 1 || Month > 12)
                             {
                                 return false;
                             }
-                            byte Date = ((byte[])bootDisk)[381]; // 1..31
+                            byte Date = bootDisk[381]; // 1..31
                             if (Date < 1 || Date > 31)
                             {
                                 return false;
                             }
-                            byte Hour = ((byte[])bootDisk)[382]; // 0..23
+                            byte Hour = bootDisk[382]; // 0..23
                             // The byte fields are unsigned, so the "< 0" tests never fire. Only
                             // the upper bounds matter.
                             if (Hour < 0 || Hour > 23)
                             {
                                 return false;
                             }
-                            byte Minute = ((byte[])bootDisk)[383]; // 0..59
+                            byte Minute = bootDisk[383]; // 0..59
                             if (Minute < 0 || Minute > 59)
                             {
                                 return false;
                             }
                             // This field holds seconds divided by two.
-                            byte SecondX2 = ((byte[])bootDisk)[384]; // 0..29
+                            byte SecondX2 = bootDisk[384]; // 0..29
                             if (SecondX2 < 0 || SecondX2 > 29)
                             {
                                 return false;
@@ -447,7 +445,7 @@ Write(stm, output);
         {
             try
             {
-                UInt32 sectorsPerTransfer = (UInt32)65536 / device.VCDBlockSize;
+                UInt32 sectorsPerTransfer = 65536 / device.VCDBlockSize;
                 UInt32 numberOfTransfer = (UInt32)Math.Ceiling((UInt32)device.VCDCapacity / (double)65536);
                 using (FileStream file = File.Create(imagePath))
                 {
@@ -456,11 +454,11 @@ Write(stm, output);
                         Byte[] bytes = null;
                         if (ucMasterSlot == 0xFF)
                         {
-                            bytes = (Byte[])device.Read64KBytesVirtualCD((byte)0, (byte)0, ((UInt32)count) * sectorsPerTransfer);
+                            bytes = device.Read64KBytesVirtualCD(0, 0, count * sectorsPerTransfer);
                         }
                         else
                         {
-                            bytes = (Byte[])device.Read64KBytesVirtualCD((byte)1, ucMasterSlot, count * sectorsPerTransfer);
+                            bytes = device.Read64KBytesVirtualCD(1, ucMasterSlot, count * sectorsPerTransfer);
                         }
 
                         file.Write(bytes, 0, bytes.Length);
@@ -518,7 +516,7 @@ Write(stm, output);
             {
                 if (device.ProductID == "2680")
                 {
-                    return (ushort)32;
+                    return 32;
                 }
                 else
                 {
@@ -590,13 +588,13 @@ Write(stm, output);
         {
             iterations = 1000;
             salt = PasswordSalt;
-            Array data = device.GetHandyStoreData(1);
-            if (ComputeCheckSum((byte[])(data)) == ((byte[])(data))[data.Length - 1])
+            byte[] data = device.GetHandyStoreData(1);
+            if (ComputeCheckSum(data) == data[data.Length - 1])
             {
-                if (BitConverter.ToUInt32((byte[])(data), 0) == PasswordInfoSignature)
+                if (BitConverter.ToUInt32(data, 0) == PasswordInfoSignature)
                 {
-                    iterations = (int)BitConverter.ToInt32((byte[])data, 8);
-                    salt = System.Text.Encoding.Unicode.GetString((byte[])data, 12, 8);
+                    iterations = BitConverter.ToInt32(data, 8);
+                    salt = System.Text.Encoding.Unicode.GetString(data, 12, 8);
                 }
             }
         }
@@ -612,9 +610,7 @@ Write(stm, output);
                 int iterations = 1000;
                 string salt = PasswordSalt;
                 byte[] hashedPassword = ApolloDriveExtension.HashPassword(password, iterations, salt);
-                ushort Length = device.PasswordLength();
-               
-                device.SetPassword(hashedPassword, (UInt16)Length);
+                device.SetPassword(hashedPassword, device.PasswordLength());
                 success = true;
             }
             catch (Exception ex)
@@ -639,8 +635,7 @@ Write(stm, output);
                 salt = PasswordSalt;
                 byte[] hashedPassword = ApolloDriveExtension.HashPassword(password, iterations, salt);
 
-                ushort Length = device.PasswordLength();
-                device.ChangePassword(currentHashedPassword, hashedPassword, (UInt16)Length);
+                device.ChangePassword(currentHashedPassword, hashedPassword, device.PasswordLength());
                 success = true;
             }
             catch (Exception ex)
@@ -659,8 +654,7 @@ Write(stm, output);
                 string salt = "";
                 GetPasswordIterationsAndSalt(device, out iterations, out salt);
                 byte[] hashedPassword = ApolloDriveExtension.HashPassword(password, iterations, salt);
-                ushort Length = device.PasswordLength();
-                device.RemovePassword(hashedPassword, (UInt16)Length);
+                device.RemovePassword(hashedPassword, device.PasswordLength());
                 success = true;
               
             }
@@ -681,8 +675,7 @@ Write(stm, output);
                 GetPasswordIterationsAndSalt(device, out iterations, out salt);
                 // The password hash is what is actually stored on the drive as the password.
                 byte[] hashedPassword = ApolloDriveExtension.HashPassword(password, iterations, salt);
-                ushort Length = device.PasswordLength();
-                device.UnlockDrive(hashedPassword, (UInt16)Length);
+                device.UnlockDrive(hashedPassword, device.PasswordLength());
             }
             catch (Exception ex)
             {
@@ -758,10 +751,10 @@ Write(stm, output);
             SelfTestCodes status = SelfTestCodes.None;
             try
             {
-                Array buffer = device.SelfTestResults;
-                if ((((byte[])buffer)[8] & 0xF) == 0xF)
+                byte[] buffer = device.SelfTestResults;
+                if ((buffer[8] & 0xF) == 0xF)
                 {
-                    status = (SelfTestCodes)(((byte[])buffer)[8] >> 5);
+                    status = (SelfTestCodes)(buffer[8] >> 5);
                 }
             }
             catch (Exception ex)
@@ -776,10 +769,10 @@ Write(stm, output);
             int percent = 100;
             try
             {
-                Array buffer = device[driveID];
+                byte[] buffer = device[driveID];
                 // The low nibble of byte 363 counts remaining tenths, so 3 means 70 percent
                 // complete. Returns -1 on error.
-                percent = 100 - ((((byte[])buffer)[363] & 0xF) * 10);
+                percent = 100 - ((buffer[363] & 0xF) * 10);
             }
             catch (Exception ex)
             {
@@ -794,7 +787,7 @@ Write(stm, output);
             int status = 0;
             try
             {
-                status = (((byte[])device[driveID])[363] >> 4) & 0xF;
+                status = (device[driveID][363] >> 4) & 0xF;
             }
             catch (Exception ex)
             {
