@@ -38,7 +38,7 @@ namespace ObsaVio.DeviceDiscovery
         {
           
               // Launch the drive erase tool and wait 3 minutes for completion.
-            int timeout = (int)180000;
+            int timeout = 180000;
             // A locked-out drive with non-encrypting security gets an infinite wait (-1) instead
             // of the three-minute limit.
             if (DeviceModel.IsLockedOut && DeviceModel.IsNonEncryptingSecurity)
@@ -60,11 +60,11 @@ namespace ObsaVio.DeviceDiscovery
                 if (erase.WaitForExit(timeout) == false)
                 {
                     erase.Kill();
-                    e.Result = (int)31;
+                    e.Result = 31;
                 }
                 else
                 {
-                    e.Result = (int)erase.ExitCode;
+                    e.Result = erase.ExitCode;
                 }
             }
             catch (Exception ex)

@@ -19,10 +19,9 @@ namespace ObsaVio.DeviceDiscovery
             GCHandle pinnedData = GCHandle.Alloc(data, GCHandleType.Pinned);
             try
             {
-                Type InterlakenRAIDStatusParameterDataStructureType = typeof(RAID_STATUS_AND_CONFIGURATION_PARAMETER_DATA);
                 // PtrToStructure reads as many bytes as the struct layout needs without checking
                 // the array length, so a shorter answer from the drive would be read past its end.
-                return (RAID_STATUS_AND_CONFIGURATION_PARAMETER_DATA)Marshal.PtrToStructure(pinnedData.AddrOfPinnedObject(), InterlakenRAIDStatusParameterDataStructureType);
+                return (RAID_STATUS_AND_CONFIGURATION_PARAMETER_DATA)Marshal.PtrToStructure(pinnedData.AddrOfPinnedObject(), typeof(RAID_STATUS_AND_CONFIGURATION_PARAMETER_DATA));
             }
             finally
             {
@@ -40,8 +39,7 @@ namespace ObsaVio.DeviceDiscovery
             GCHandle pinnedData = GCHandle.Alloc(data, GCHandleType.Pinned);
             try
             {
-                Type InterlakenRAIDStatusParameterDataStructureType = typeof(RAID_SLOT_DETAIL_PARAMETER_DATA);
-                return (RAID_SLOT_DETAIL_PARAMETER_DATA)Marshal.PtrToStructure(pinnedData.AddrOfPinnedObject(), InterlakenRAIDStatusParameterDataStructureType);
+                return (RAID_SLOT_DETAIL_PARAMETER_DATA)Marshal.PtrToStructure(pinnedData.AddrOfPinnedObject(), typeof(RAID_SLOT_DETAIL_PARAMETER_DATA));
             }
             finally
             {
