@@ -141,23 +141,23 @@ namespace ObsaVio.DeviceDiscovery
                         // Each unit is asked for test slots 1 and 2, and -1 means no result. The
                         // first unit that reports anything wins. For example, slot 1 at 5 and slot
                         // 2 at -1 gives { 5 }.
-                        var lun1 = ApolloDriveExtension.SelfTestStatus(lun, 1);
-                        var lun2 = ApolloDriveExtension.SelfTestStatus(lun, 2);
-                        if (lun1 == -1 && lun2 == -1)
+                        var status1 = ApolloDriveExtension.SelfTestStatus(lun, 1);
+                        var status2 = ApolloDriveExtension.SelfTestStatus(lun, 2);
+                        if (status1 == -1 && status2 == -1)
                         {
                             continue;
                         }
                         else
                         {
-                            if (lun1 != -1 && lun2 != -1)
+                            if (status1 != -1 && status2 != -1)
                             {
-                                return new int[] { lun1, lun2 };
+                                return new int[] { status1, status2 };
                             }
-                            if (lun1 != -1)
+                            if (status1 != -1)
                             {
-                                return new int[] { lun1 };
+                                return new int[] { status1 };
                             }
-                            return new int[] { lun2 };
+                            return new int[] { status2 };
                         }
                     }
                     catch { }
@@ -229,25 +229,25 @@ namespace ObsaVio.DeviceDiscovery
                 {
                     try
                     {
-                        var lun1 = ApolloDriveExtension.DiagnosticPercentComplete(lun, 1);
-                        var lun2 = ApolloDriveExtension.DiagnosticPercentComplete(lun, 2);
-                        if (lun1 == -1 && lun2 == -1)
+                        var percent1 = ApolloDriveExtension.DiagnosticPercentComplete(lun, 1);
+                        var percent2 = ApolloDriveExtension.DiagnosticPercentComplete(lun, 2);
+                        if (percent1 == -1 && percent2 == -1)
                         {
                             continue;
                         }
                         else
                         {
-                            if (lun1 != -1 && lun2 != -1)
+                            if (percent1 != -1 && percent2 != -1)
                             {
                                 // With both slots running, the slower one sets the progress. For
                                 // example, 40 and 70 report 40.
-                                return Math.Min(lun1, lun2);
+                                return Math.Min(percent1, percent2);
                             }
-                            if (lun1 != -1)
+                            if (percent1 != -1)
                             {
-                                return lun1;
+                                return percent1;
                             }
-                            return lun2;
+                            return percent2;
                         }
                     }
                     catch { }
@@ -491,9 +491,9 @@ namespace ObsaVio.DeviceDiscovery
                     {
                         luns = Luns.ToArray();
                     }
-                    foreach (var temp in luns.Select(x => x.DriveLetters).Select(x => GetVolumes(x.ToCharArray())))
+                    foreach (var lunVolumes in luns.Select(x => x.DriveLetters).Select(x => GetVolumes(x.ToCharArray())))
                     {
-                        volumes = volumes.Union(temp);
+                        volumes = volumes.Union(lunVolumes);
                     }
                 }
                 catch (Exception ex)
@@ -633,14 +633,14 @@ namespace ObsaVio.DeviceDiscovery
                 {
                     try
                     {
-                        var password = lun.PasswordGUID;
+                        var guid = lun.PasswordGUID;
                         // The first GUID read becomes the reference. Any later unit that differs
                         // from it, or any read error, counts as a mismatch.
                         if (lastGUID == string.Empty)
                         {
-                            lastGUID = password;
+                            lastGUID = guid;
                         }
-                        if (lastGUID != password)
+                        if (lastGUID != guid)
                         {
                             return true;
                         }
