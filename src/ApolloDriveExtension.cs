@@ -211,8 +211,8 @@ Write(stm, output);
                    // header plus offset 16 inside the info block. The text is cut at the first
                    // NUL.
                    hint = System.Text.Encoding.Unicode.GetString(data, 24, 202);
-                   int temp= hint.IndexOf('\0');
-                   hint = hint.Substring(0, temp < 0 ? hint.Length : temp);
+                   int end = hint.IndexOf('\0');
+                   hint = hint.Substring(0, end < 0 ? hint.Length : end);
                 }
             }
             catch (Exception ex)
@@ -288,14 +288,14 @@ Write(stm, output);
             SHA256Managed hash = new SHA256Managed();
             if (iterations <= 0)
                 iterations = 1000;
-            byte[] temp = encoding.GetBytes(salt + password);
+            byte[] digest = encoding.GetBytes(salt + password);
             for (int i = 0; i < iterations; i++)
             {
-                temp = hash.ComputeHash(temp);
+                digest = hash.ComputeHash(digest);
             }
-            for (int i = 0; i < Math.Min(ApolloDriveExtension.SegmentMapSize, temp.Length); i++)
+            for (int i = 0; i < Math.Min(ApolloDriveExtension.SegmentMapSize, digest.Length); i++)
             {
-                result[i] = temp[i];
+                result[i] = digest[i];
             }
             return result;
         }
@@ -556,7 +556,7 @@ Write(stm, output);
 
         internal static bool IsTCGDrive(this IApolloDrive device)
         {
-            bool isnon = false;
+            bool isTCG = false;
             try
             {
 
@@ -575,7 +575,7 @@ Write(stm, output);
             {
                 Console.Error.WriteLine(ex.Message);
             }
-            return isnon;
+            return isTCG;
         }
 
 
